@@ -123,7 +123,7 @@ namespace Sailwright
 
     private void OnDestroy()
     {
-      _harmony?.UnpatchSelf();
+      _harmony?.UnpatchAll(ModGuid);
       Game.SailTextures.Clear();
     }
 

@@ -157,4 +157,130 @@ namespace Sailwright.Core
             $"uv[{U0:0.###},{V0:0.###}..{U1:0.###},{V1:0.###}] aspect {Aspect:0.##} " +
             $"centre ({Cx:0.##},{Cy:0.##}) scale {EmblemScale:0.##}";
     }
+
+    /// <summary>
+    /// Paints a design over a sail's source texture. Pure code: no Unity types.
+    /// </summary>
+    public static class SailRaster
+    {
+        /// <summary>
+        /// <paramref name="src"/> is RGBA32 of srcW by srcH, row 0 at the bottom; the result is
+        /// RGBA32 of outW by outH. Inside the layout's rectangle the design replaces the colour,
+        /// shaded by the cloth's light and dark relative to its mean; outside it the source stays.
+        /// Alpha always comes from the source.
+        /// </summary>
+        public static byte[] Compose(byte[] src, int srcW, int srcH, int outW, int outH, SailLayout layout, SailDesign d)
+        {
+            var o = new byte[outW * outH * 4];
+            float du = Math.Max(layout.U1 - layout.U0, 1e-6f), dv = Math.Max(layout.V1 - layout.V0, 1e-6f);
+            float mean = MeanLight(src, srcW, srcH, layout);
+            for (int y = 0; y < outH; y++)
+            {
+                for (int x = 0; x < outW; x++)
+                {
+                    float u = (x + 0.5f) / outW, v = (y + 0.5f) / outH;
+                    // Nearest source pixel.
+                    int si = (Math.Min(srcH - 1, (int)(v * srcH)) * srcW + Math.Min(srcW - 1, (int)(u * srcW))) * 4;
+                    int oi = (y * outW + x) * 4;
+                    Array.Copy(src, si, o, oi, 4);
+                    float px = (u - layout.U0) / du, py = (v - layout.V0) / dv;
+                    if (px < 0f || px > 1f || py < 0f || py > 1f) continue;
+
+                    Rgb c = InEmblem(d, layout, px, py) ? d.EmblemColour
+                        : InSecond(d.Pattern, px * layout.Aspect, py, layout.Aspect) ? d.Second : d.Main;
+                    float shade = mean > 1f ? Light(src, si) / mean : 1f;
+                    o[oi] = Shade(c.R, shade);
+                    o[oi + 1] = Shade(c.G, shade);
+                    o[oi + 2] = Shade(c.B, shade);
+                }
+            }
+            return o;
+        }
+
+        private static float Light(byte[] p, int i) => 0.299f * p[i] + 0.587f * p[i + 1] + 0.114f * p[i + 2];
+
+        private static byte Shade(byte c, float shade) => (byte)Math.Min(255, (int)Math.Round(c * shade));
+
+        /// <summary>Mean light of the visible source pixels inside the rectangle.</summary>
+        private static float MeanLight(byte[] src, int w, int h, SailLayout l)
+        {
+            double sum = 0;
+            int n = 0;
+            for (int y = (int)(l.V0 * h); y < Math.Min(h, (int)Math.Ceiling(l.V1 * h)); y++)
+                for (int x = (int)(l.U0 * w); x < Math.Min(w, (int)Math.Ceiling(l.U1 * w)); x++)
+                {
+                    int i = (y * w + x) * 4;
+                    if (src[i + 3] == 0) continue;
+                    sum += Light(src, i);
+                    n++;
+                }
+            return n > 0 ? (float)(sum / n) : 0f;
+        }
+
+        /// <summary>
+        /// Whether the pattern puts the second colour at (x, y): x runs 0..aspect and y 0..1 over
+        /// the rectangle, so shapes keep their proportions on a wide or tall sail.
+        /// </summary>
+        private static bool InSecond(string pattern, float x, float y, float aspect)
+        {
+            const float w = 0.08f;
+            float cx = aspect * 0.5f;
+            float diag = (float)Math.Sqrt(1f + aspect * aspect);
+            switch (pattern)
+            {
+                case "stripes": return (int)(x / (aspect / (2 * Math.Max(1, (int)Math.Round(aspect * 3)) + 1))) % 2 == 1;
+                case "bands": return y > 1f / 3f && y < 2f / 3f;
+                case "chevron": return Math.Abs(y - 0.3f - Math.Abs(x - cx) * 0.6f) < 0.1f;
+                case "quartered": return (x < cx) != (y < 0.5f);
+                case "border": return Math.Min(Math.Min(x, aspect - x), Math.Min(y, 1f - y)) < w;
+                case "cross": return Math.Abs(x - cx) < w || Math.Abs(y - 0.5f) < w;
+                case "saltire": return Math.Abs(x - y * aspect) / diag < w || Math.Abs(x + y * aspect - aspect) / diag < w;
+                case "diagonal": return y * aspect > x;
+                case "checker": return ((int)(x * 4f) + (int)(y * 4f)) % 2 == 1;
+                default: return false;
+            }
+        }
+
+        /// <summary>
+        /// Whether the emblem covers (px, py): it is drawn in a square of EmblemSize x 0.12 x
+        /// EmblemScale of the height each way from the cloth centre.
+        /// </summary>
+        private static bool InEmblem(SailDesign d, SailLayout l, float px, float py)
+        {
+            float r = 0.12f * d.EmblemSize * l.EmblemScale;
+            float x = (px - l.Cx) * l.Aspect / r, y = (py - l.Cy) / r;
+            if (Math.Abs(x) > 1f || Math.Abs(y) > 1f) return false;
+            float ax = Math.Abs(x), rr = x * x + y * y;
+            switch (d.Emblem)
+            {
+                case "raven":   // spread wings and a body
+                    return Math.Abs(y - 0.5f * ax) < 0.18f || x * x + (y + 0.15f) * (y + 0.15f) < 0.09f;
+                case "wolf":    // a head narrowing to the snout, with two ears
+                    return (y > -0.9f && y < 0.4f && ax < (y + 0.9f) * 0.6f) ||
+                           (y >= 0.4f && y < 0.95f && Math.Abs(ax - 0.5f) < (0.95f - y) * 0.45f);
+                case "serpent": // a winding band
+                    return ax < 0.95f && Math.Abs(y - 0.45f * (float)Math.Sin(x * Math.PI * 1.5)) < 0.15f;
+                case "sunwheel": // a ring with eight spokes
+                    return (rr > 0.56f && rr < 0.9f) ||
+                           (rr < 0.9f && (ax < 0.08f || Math.Abs(y) < 0.08f || Math.Abs(x - y) < 0.11f || Math.Abs(x + y) < 0.11f));
+                case "valknut": // three interlaced triangle outlines
+                    for (int k = 0; k < 3; k++)
+                    {
+                        double a = Math.PI / 2 + k * 2 * Math.PI / 3;
+                        if (TriangleEdge(x - 0.3f * (float)Math.Cos(a), y - 0.3f * (float)Math.Sin(a), 0.6f)) return true;
+                    }
+                    return false;
+                case "hammer":  // handle above a flared head
+                    return (ax < 0.12f && y > -0.1f && y < 0.9f) || (y > -0.8f && y <= -0.1f && ax < 0.35f + (-0.1f - y) * 0.5f);
+                default: return false;
+            }
+        }
+
+        /// <summary>On the outline of an upright equilateral triangle of circumradius r around (0, 0).</summary>
+        private static bool TriangleEdge(float x, float y, float r)
+        {
+            float t = Math.Max(-y, Math.Max(0.866f * x + 0.5f * y, -0.866f * x + 0.5f * y));
+            return t < r * 0.5f && t > r * 0.5f - 0.12f;
+        }
+    }
 }

@@ -1,0 +1,114 @@
+/*
+ * The example host: builds the World, then reads host events from standard input, one a line,
+ * and prints what a player would see after each: messages, the painter's labels, the sail's
+ * material and the ship's stored design. Events: key <KeyCode>, click <label or swatch hex>,
+ * type <field> <text>, drag <dx> <dy>, frames <n>, hover, as me|other, set <section>/<name>
+ * <value>, walk <metres>, inventory, owner <session>, scene, dump <file.ppm>, quit; # comments.
+ */
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Out = System.Console;
+
+namespace Sailwright.Host
+{
+  internal static class Program
+  {
+    private static World _world;
+    private static string _drawn = "", _stored = "", _material = "";
+
+    private static void Main()
+    {
+      _world = new World();
+      Out.WriteLine("world: " + _world.Me.name + " at the helm of " + _world.Ship.name + ", " + _world.Other.name + " aboard");
+      string line;
+      while ((line = Out.In.ReadLine()) != null)
+      {
+        line = line.Trim();
+        if (line.Length == 0 || line.StartsWith("#")) continue;
+        Out.WriteLine("> " + line);
+        string[] w = line.Split(' ', 2);
+        string arg = w.Length > 1 ? w[1] : "";
+        Run(w[0], arg);
+        Report();
+      }
+    }
+
+    private static void Run(string command, string arg)
+    {
+      Player me = Player.m_localPlayer;
+      switch (command)
+      {
+        case "key": Input.Press(Enum.Parse<KeyCode>(arg, true)); Engine.Frame(); break;
+        case "click": GUI.Click(arg); Engine.Frame(); break;
+        case "type":
+          string[] t = arg.Split(' ', 2);
+          GUI.Type(int.Parse(t[0]), t.Length > 1 ? t[1] : "");
+          Engine.Frame();
+          break;
+        case "drag":
+          string[] d = arg.Split(' ');
+          GUI.Drag(float.Parse(d[0]), float.Parse(d[1]));
+          Engine.Frame();
+          break;
+        case "frames": for (int i = int.Parse(arg); i > 0; i--) Engine.Frame(); break;
+        case "hover": Out.WriteLine("  hover: " + _world.Helm.GetHoverText().Replace("\n", " / ")); break;
+        case "as": ZDOMan.SetSessionID(arg == "other" ? 2 : 1); break;
+        case "set":
+          string[] s = arg.Split(' ', 2), key = s[0].Split('/');
+          _world.Plugin.Config[key[0], key[1]].SetSerializedValue(s[1]);
+          Engine.Frame();
+          break;
+        case "walk":
+          me.transform.position = new Vector3(float.Parse(arg), 0f, 0f);
+          me.m_controlledShip = me.m_standingOnShip = null;
+          Engine.Frame();
+          break;
+        case "inventory": InventoryGui.m_visible = !InventoryGui.m_visible; Engine.Frame(); break;
+        case "owner": _world.ShipView.GetZDO().SetOwner(long.Parse(arg)); break;
+        case "scene": _world.LoadScene(); Engine.Frame(); break;
+        case "dump": Dump(arg); break;
+        case "quit":
+          UnityEngine.Object.Destroy(_world.Plugin);
+          Out.WriteLine("  painted textures left: " + Game.SailTextures.LiveTextures);
+          break;
+        default: Out.WriteLine("  unknown event: " + command); break;
+      }
+    }
+
+    private static void Report()
+    {
+      foreach (var p in Player.GetAllPlayers())
+      {
+        foreach (string m in p.m_messages) Out.WriteLine("  message to " + p.name + ": " + m);
+        p.m_messages.Clear();
+      }
+      string drawn = string.Join(" | ", GUI.Drawn);
+      if (drawn != _drawn) Out.WriteLine(drawn.Length > 0 ? "  painter: " + drawn : "  painter closed");
+      _drawn = drawn;
+      string material = _world.Sail.sharedMaterial.name;
+      if (material != _material) Out.WriteLine("  sail material: " + material);
+      _material = material;
+      string stored = _world.ShipView.GetZDO().GetString(Game.SailNet.DesignKey, "");
+      if (stored != _stored) Out.WriteLine("  stored design: " + (stored.Length > 0 ? stored : "(vanilla)") +
+        ", claimed by " + _world.ShipView.GetZDO().GetLong(Game.SailNet.ClaimKey, 0L));
+      _stored = stored;
+    }
+
+    /// <summary>Writes the sail's shown texture as a binary PPM, top row first.</summary>
+    private static void Dump(string file)
+    {
+      Texture tex = _world.Sail.sharedMaterial.mainTexture;
+      using (var f = File.Create(file))
+      {
+        byte[] head = System.Text.Encoding.ASCII.GetBytes($"P6\n{tex.width} {tex.height}\n255\n");
+        f.Write(head, 0, head.Length);
+        for (int y = tex.height - 1; y >= 0; y--)
+          for (int x = 0; x < tex.width; x++)
+            f.Write(tex.pixels, (y * tex.width + x) * 4, 3);
+      }
+      Out.WriteLine($"  dumped {tex.name} ({tex.width}x{tex.height}) to {file}");
+    }
+  }
+}
