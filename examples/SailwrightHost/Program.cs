@@ -16,7 +16,7 @@ namespace Sailwright.Host
   internal static class Program
   {
     private static World _world;
-    private static string _drawn = "", _stored = "", _material = "";
+    private static string _drawn = "", _stored = "", _material = "", _game = "";
 
     private static void Main()
     {
@@ -51,13 +51,15 @@ namespace Sailwright.Host
           string[] d = arg.Split(' ');
           GUI.Drag(float.Parse(d[0]), float.Parse(d[1]));
           Engine.Frame();
+          Out.WriteLine($"  painter position settings: {SailwrightPlugin.PainterWindowX.Value}, {SailwrightPlugin.PainterWindowY.Value}");
           break;
         case "frames": for (int i = int.Parse(arg); i > 0; i--) Engine.Frame(); break;
         case "hover": Out.WriteLine("  hover: " + _world.Helm.GetHoverText().Replace("\n", " / ")); break;
         case "as": ZDOMan.SetSessionID(arg == "other" ? 2 : 1); break;
         case "set":
-          string[] s = arg.Split(' ', 2), key = s[0].Split('/');
-          _world.Plugin.Config[key[0], key[1]].SetSerializedValue(s[1]);
+          int cut = arg.LastIndexOf(' ');
+          string[] key = arg.Substring(0, cut).Split('/', 2);
+          _world.Plugin.Config[key[0], key[1]].SetSerializedValue(arg.Substring(cut + 1));
           Engine.Frame();
           break;
         case "walk":
@@ -87,13 +89,18 @@ namespace Sailwright.Host
       string drawn = string.Join(" | ", GUI.Drawn);
       if (drawn != _drawn) Out.WriteLine(drawn.Length > 0 ? "  painter: " + drawn : "  painter closed");
       _drawn = drawn;
-      string material = _world.Sail.sharedMaterial.name;
+      Material shown = _world.Sail.sharedMaterial;
+      string material = shown.name + (shown.shader.name == "Custom/LitParticles" ? ", opacity " + shown.GetColor("_Color").a : "") +
+        ", " + shown.mainTexture.width + "px, showing " + (_world.Ship.GetComponent<Game.SailTracker>()?.Shown is string d && d.Length > 0 ? d : "the vanilla sail");
       if (material != _material) Out.WriteLine("  sail material: " + material);
       _material = material;
       string stored = _world.ShipView.GetZDO().GetString(Game.SailNet.DesignKey, "");
       if (stored != _stored) Out.WriteLine("  stored design: " + (stored.Length > 0 ? stored : "(vanilla)") +
         ", claimed by " + _world.ShipView.GetZDO().GetLong(Game.SailNet.ClaimKey, 0L));
       _stored = stored;
+      string game = $"menu open {Menu.IsVisible()}, store reported visible {StoreGui.IsVisible()}";
+      if (game != _game) Out.WriteLine("  game: " + game);
+      _game = game;
     }
 
     /// <summary>Writes the sail's shown texture as a binary PPM, top row first.</summary>
