@@ -165,7 +165,7 @@ namespace UnityEngine
     public static void Reset()
     {
       foreach (var o in Object.Live.OfType<GameObject>().ToList()) Object.Destroy(o);
-      Object.Live.Clear();
+      foreach (var o in Object.Live.ToList()) Object.Destroy(o);
       Behaviours.Clear();
       Started.Clear();
       Time.time = Time.unscaledTime = 0f;

@@ -37,5 +37,25 @@ namespace Sailwright.Tests
       Assert.False(Rgb.TryParse("#8B00", out _));
       Assert.False(Rgb.TryParse("#+8B000", out _));
     }
+
+    [Fact]
+    public void LayoutIsMeasuredFromTheMesh()
+    {
+      // A 4 by 3 sail whose two triangles fill the UV rectangle 0.1..0.9 x 0.2..0.8.
+      float[] pos = { -2, 0, 0, 2, 0, 0, -2, 3, 0, 2, 3, 0 };
+      float[] uv = { 0.1f, 0.2f, 0.9f, 0.2f, 0.1f, 0.8f, 0.9f, 0.8f };
+      SailLayout l = SailGeometry.FromMesh(pos, uv, new[] { 0, 2, 1, 1, 2, 3 });
+      Assert.Equal((0.1f, 0.2f, 0.9f, 0.8f), (l.U0, l.V0, l.U1, l.V1));
+      Assert.Equal(4f / 3f, l.Aspect, 4);
+      Assert.Equal((0.5f, 0.5f, 1f), (l.Cx, l.Cy, l.EmblemScale));
+
+      // Cloth on one triangle: the centre moves into it and the emblem shrinks.
+      l = SailGeometry.FromMesh(pos, uv, new[] { 0, 2, 1 });
+      Assert.Equal(1f / 3f, l.Cx, 4);
+      Assert.Equal(0.6f, l.EmblemScale, 4);
+
+      // Too few UVs measure nothing: the whole texture.
+      Assert.Equal(SailLayout.Full.ToString(), SailGeometry.FromMesh(pos, new[] { 0f, 0f, 1f, 1f }, new int[0]).ToString());
+    }
   }
 }
