@@ -1,8 +1,8 @@
 // Stand-in for the ship game's own types that the plug-in uses (ships, helm, players, pieces,
 // network views and data, localization, menus): plain replacements with the members the plug-in
 // calls, so its code runs without the game. One process plays every machine: ZDOMan.SetSessionID
-// switches which session (and local player) acts, and an RPC reaches the handler that the ZDO's
-// owner registered.
+// switches which session (and local player) acts, and an RPC runs the view's handler, which stands
+// for every machine's copy, as the ZDO's owner when that session has a player.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -113,7 +113,7 @@ public sealed class ZDOMan
 
 public class ZNetView : MonoBehaviour
 {
-  private readonly Dictionary<(long, string), Delegate> m_functions = new Dictionary<(long, string), Delegate>();
+  private readonly Dictionary<string, Delegate> m_functions = new Dictionary<string, Delegate>();
   private ZDO m_zdo;
 
   public void SetZDO(ZDO zdo) => m_zdo = zdo;
@@ -121,15 +121,16 @@ public class ZNetView : MonoBehaviour
   public bool IsOwner() => m_zdo.IsOwner();
   public ZDO GetZDO() => m_zdo;
 
-  /// <summary>Registers the handler for this session; a second one under the same name throws.</summary>
-  public void Register<T>(string name, Action<long, T> f) => m_functions.Add((ZDOMan.GetSessionID(), name), f);
+  /// <summary>Registers the handler, as every machine does on its copy; a second one under the same name throws.</summary>
+  public void Register<T>(string name, Action<long, T> f) => m_functions.Add(name, f);
 
-  /// <summary>Runs the owner's handler as the owner, with this session as sender; with none it is dropped.</summary>
+  /// <summary>Runs the handler as the owner, with this session as sender; dropped when no player plays the owner's session.</summary>
   public void InvokeRPC(string method, params object[] parameters)
   {
-    long sender = ZDOMan.GetSessionID();
-    if (!m_functions.TryGetValue((m_zdo.GetOwner(), method), out Delegate f)) return;
-    ZDOMan.SetSessionID(m_zdo.GetOwner());
+    long sender = ZDOMan.GetSessionID(), owner = m_zdo.GetOwner();
+    if (!m_functions.TryGetValue(method, out Delegate f) ||
+      !Player.GetAllPlayers().Any(p => p.GetComponent<ZNetView>()?.GetZDO()?.GetOwner() == owner)) return;
+    ZDOMan.SetSessionID(owner);
     try { f.DynamicInvoke(new object[] { sender }.Concat(parameters).ToArray()); }
     finally { ZDOMan.SetSessionID(sender); }
   }

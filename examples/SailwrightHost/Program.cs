@@ -3,7 +3,8 @@
  * and prints what a player would see after each: messages, the painter's labels, the sail's
  * material and the ship's stored design. Events: key <KeyCode>, click <label or swatch hex>,
  * type <field> <text>, drag <dx> <dy>, frames <n>, hover, as me|other, set <section>/<name>
- * <value>, walk <metres>, inventory, owner <session>, scene, dump <file.ppm>, quit; # comments.
+ * <value>, walk <metres>, inventory, owner <session>, builder <playerID>, admin <player name>,
+ * scene, dump <file.ppm>, quit; # comments.
  */
 using System;
 using System.IO;
@@ -69,6 +70,8 @@ namespace Sailwright.Host
           break;
         case "inventory": InventoryGui.m_visible = !InventoryGui.m_visible; Engine.Frame(); break;
         case "owner": _world.ShipView.GetZDO().SetOwner(long.Parse(arg)); break;
+        case "builder": _world.Ship.GetComponent<Piece>().SetCreator(long.Parse(arg)); break;
+        case "admin": _world.Net.m_adminList.Add(_world.Net.m_players.Find(p => p.m_name == arg).m_userInfo.m_id.ToString()); break;
         case "scene": _world.LoadScene(); Engine.Frame(); break;
         case "dump": Dump(arg); break;
         case "quit":
