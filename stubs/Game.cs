@@ -98,8 +98,12 @@ public sealed class ZDOMan
   public static void SetSessionID(long session)
   {
     s_sessionID = session;
-    Player.m_localPlayer = Player.GetAllPlayers().FirstOrDefault(p => p.GetComponent<ZNetView>()?.GetZDO()?.GetOwner() == session);
+    Player.m_localPlayer = PlayerOf(session);
   }
+
+  /// <summary>The player whose machine plays that session, or null for a session with none.</summary>
+  internal static Player PlayerOf(long session) =>
+    Player.GetAllPlayers().FirstOrDefault(p => p.GetComponent<ZNetView>()?.GetZDO()?.GetOwner() == session);
 
   public ZDO CreateNewZDO(ZDOID id, long owner)
   {
@@ -128,8 +132,7 @@ public class ZNetView : MonoBehaviour
   public void InvokeRPC(string method, params object[] parameters)
   {
     long sender = ZDOMan.GetSessionID(), owner = m_zdo.GetOwner();
-    if (!m_functions.TryGetValue(method, out Delegate f) ||
-      !Player.GetAllPlayers().Any(p => p.GetComponent<ZNetView>()?.GetZDO()?.GetOwner() == owner)) return;
+    if (!m_functions.TryGetValue(method, out Delegate f) || ZDOMan.PlayerOf(owner) == null) return;
     ZDOMan.SetSessionID(owner);
     try { f.DynamicInvoke(new object[] { sender }.Concat(parameters).ToArray()); }
     finally { ZDOMan.SetSessionID(sender); }
