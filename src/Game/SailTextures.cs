@@ -7,7 +7,7 @@ using Sailwright.Core;
 namespace Sailwright.Game
 {
     /// <summary>
-    /// Paints the ship sail once per (original sail, design, texture size) and shares it.
+    /// Paints the ship sail once per (original sail, design, texture size, layout) and shares it.
     /// </summary>
     internal static class SailTextures
     {
@@ -34,11 +34,13 @@ namespace Sailwright.Game
         public static Entry Acquire(Material original, string design, SailLayout layout)
         {
             if (original == null) return null;
-            // The key holds the original material's instance ID, the normalised design and the
-            // configured texture size. For example, ID 4210, the default design and size 1024 give
-            // "4210|v1|solid|#F2E6C8|#8B0000|none|#121212|2|1024". A new texture size gives a new
-            // key, so entries under the old size stay until their holders release them.
-            string key = original.GetInstanceID() + "|" + design + "|" + SailwrightPlugin.TextureSize.Value;
+            // The key holds the original material's instance ID, the normalised design, the
+            // configured texture size and the sail's layout, as ships that share a material may
+            // lay their sails out differently. For example, ID 4210, the default design and size
+            // 1024 give "4210|v1|solid|#F2E6C8|#8B0000|none|#121212|2|1024|" followed by the layout.
+            // A new texture size gives a new key, so entries under the old size stay until their
+            // holders release them.
+            string key = original.GetInstanceID() + "|" + design + "|" + SailwrightPlugin.TextureSize.Value + "|" + layout;
             if (!Entries.TryGetValue(key, out Entry e))
             {
                 e = new Entry { Key = key, Original = original };
