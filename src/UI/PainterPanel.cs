@@ -59,10 +59,10 @@ namespace Sailwright.UI
     private static float _dirtyAt;
     private static Action _pending;
 
-    // Sails our requests put on, as the name and the unscaled time we asked.
+    // Sails our requests put on, as the design and the unscaled time we wait until.
     // Another painter's sail arriving later is theirs, and must win — knowing
     // what we asked for is how we tell the two apart.
-    private static readonly List<(Game.SailTracker take, string name, float at)> Applied =
+    private static readonly List<(Game.SailTracker tracker, string design, float until)> Applied =
       new List<(Game.SailTracker, string, float)>();
 
     /// <summary>
@@ -183,9 +183,9 @@ namespace Sailwright.UI
       // The loop runs backwards so RemoveAt does not skip the entry that follows.
       for (int i = Applied.Count - 1; i >= 0; i--)
       {
-        var (take, name, at) = Applied[i];
+        var (tracker, design, until) = Applied[i];
         // Unity's overloaded null test also catches a tracker destroyed with its ship.
-        if (take == null)
+        if (tracker == null)
         {
           Applied.RemoveAt(i);
           continue;
@@ -193,16 +193,16 @@ namespace Sailwright.UI
 
         // The request was taken. The preview is cleared, except on the ship the painter is open
         // on, where the preview belongs to the current edit.
-        if (take.StoredDesign() == name)
+        if (tracker.StoredDesign() == design)
         {
-          if (take != _tracker)
-            take.ClearPreview();
+          if (tracker != _tracker)
+            tracker.ClearPreview();
           Applied.RemoveAt(i);
         }
-        else if (Time.unscaledTime > at)
+        else if (Time.unscaledTime > until)
         {
-          if (take != _tracker)
-            take.ClearPreview();
+          if (tracker != _tracker)
+            tracker.ClearPreview();
           Applied.RemoveAt(i);
           Player.m_localPlayer?.Message(MessageHud.MessageType.Center, T("sailwright_msg_not_taken"), 0, null);
         }
@@ -425,15 +425,15 @@ namespace Sailwright.UI
         return;
       }
 
-      string name = _design.Format();
+      string design = _design.Format();
       // The preview is set at once, so the sail shows the design without waiting for the debounce
       // or for the request to come back.
-      _tracker.SetPreview(name);
-      Game.SailNet.Request(_ship, name);
+      _tracker.SetPreview(design);
+      Game.SailNet.Request(_ship, design);
       // Any older request for this ship is dropped, so each tracker has at most one outstanding
       // entry.
-      Applied.RemoveAll(a => a.take == _tracker);
-      Applied.Add((_tracker, name, Time.unscaledTime + ApplyTimeout));
+      Applied.RemoveAll(a => a.tracker == _tracker);
+      Applied.Add((_tracker, design, Time.unscaledTime + ApplyTimeout));
       Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft, T("sailwright_msg_painted"), 0, null);
       Close(keepPreview: true);
     }
@@ -441,11 +441,10 @@ namespace Sailwright.UI
     private static void ResetToVanilla()
     {
       if (_ship == null || _tracker == null) return;
-      // This uses the same request, preview and tracking steps as Apply, but with an empty design
-      // name.
+      // This uses the same request, preview and tracking steps as Apply, but with an empty design.
       Game.SailNet.Request(_ship, "");
       _tracker.SetPreview("");
-      Applied.RemoveAll(a => a.take == _tracker);
+      Applied.RemoveAll(a => a.tracker == _tracker);
       Applied.Add((_tracker, "", Time.unscaledTime + ApplyTimeout));
       Close(keepPreview: true);
     }
