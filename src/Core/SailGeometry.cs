@@ -39,8 +39,8 @@ namespace Sailwright.Core
             float height = hi[1] - lo[1];
             // Height is the y extent, and width is the larger of the x and z extents. For example,
             // 3 wide and 2 high gives an aspect of 1.5.
-            float depth = Math.Max(hi[0] - lo[0], hi[2] - lo[2]);
-            float aspect = height > 1e-6f ? depth / height : 1f;
+            float width = Math.Max(hi[0] - lo[0], hi[2] - lo[2]);
+            float aspect = height > 1e-6f ? width / height : 1f;
 
             // Triangle-weighted cloth bounds. A single outlier triangle stretches
             // a bounding box; it barely moves a weighted mean.
