@@ -37,7 +37,7 @@ namespace Sailwright.Game
         private float _nextPoll;
         private bool _forceRefresh = true;
         public bool ShowingSeeThrough { get; private set; }
-        private static System.Reflection.MethodInfo _setParameterChange;
+        private static MethodInfo _setParameterChange;
 
         public static SailTracker Attach(Ship ship)
         {
@@ -93,7 +93,7 @@ namespace Sailwright.Game
         {
             if (NView == null || !NView.IsValid()) return "";
             // An invalid stored value normalises to "", which shows the vanilla sail.
-            return SailDesign.Normalise(NView.GetZDO().GetString("Sailwright_Design", ""));
+            return SailDesign.Normalise(NView.GetZDO().GetString(SailNet.DesignKey, ""));
         }
 
         public void SetPreview(string design) { _preview = design; _forceRefresh = true; Refresh(); }
