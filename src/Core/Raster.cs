@@ -29,7 +29,7 @@ namespace Sailwright.Core
         }
 
         public bool Equals(Rgb o) => R == o.R && G == o.G && B == o.B;
-        public override bool Equals(object o) => o is Rgb && Equals((Rgb)o);
+        public override bool Equals(object o) => o is Rgb c && Equals(c);
         /// <summary>
         /// The three channels pack into 24 bits, so distinct colours never share a hash.
         /// </summary>

@@ -162,8 +162,7 @@ namespace Sailwright.Game
                     }
                 }
 
-                Splatform.PlatformUserID user = info.m_userInfo.m_id;
-                admin = ZNet.instance.PlayerIsAdmin(user);
+                admin = ZNet.instance.PlayerIsAdmin(info.m_userInfo.m_id);
                 // A sender found to be admin is accepted even without a player ID, since MayPaint
                 // lets admins through before the ID check.
                 return playerId != 0L || admin;
