@@ -267,8 +267,3 @@ namespace UnityEngine
     public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Live.OfType<T>().ToArray();
   }
 }
-
-namespace UnityEngine.EventSystems
-{
-  public class EventSystem : MonoBehaviour { }
-}

@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using BepInEx.Configuration;
 using SharedUI;
 using UnityEngine;
-using UnityEngine.EventSystems;
 
 namespace Sailwright.UI
 {
